@@ -261,7 +261,7 @@ namespace VoidCoinFlip
 
         // Any ward that's in its ready state — used to host the shrine just outside its
         // safe zone.
-        private static GameObject FindReadyVent()
+        internal static GameObject FindReadyVent()
         {
             var mission = ArenaMissionController.instance;
             if (!mission || mission.nullWards == null) return null;
