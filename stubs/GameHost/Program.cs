@@ -70,8 +70,7 @@ internal static class Program
     private static void RegisterPrefabs()
     {
         GameObject shrine = new("ShrineChance", false);
-        shrine.AddComponent<PurchaseInteraction>();
-        PurchaseInteraction pi = shrine.GetComponent<PurchaseInteraction>();
+        PurchaseInteraction pi = shrine.AddComponent<PurchaseInteraction>();
         pi.displayNameToken = "Shrine of Chance";
         pi.contextToken = "Try your luck";
         pi.costType = CostTypeIndex.Money;
