@@ -58,6 +58,7 @@ namespace VoidCoinFlip
         private PurchaseInteraction shrine;
         private SimpleDialogBox dialog;
         private Coroutine flow;
+        private Coroutine shrineSpawn;
         private bool wagerUsed;
         private bool exitMode;
 
@@ -218,10 +219,11 @@ namespace VoidCoinFlip
             shrine = null;
             caller = null;
             if (flow != null) StopCoroutine(flow);
+            if (shrineSpawn != null) StopCoroutine(shrineSpawn);
 
             if (!InTriggerScene()) return;
             Log.LogInfo("Entered the Void Fields, spawning the wager shrine.");
-            StartCoroutine(SpawnShrineWhenReady());
+            shrineSpawn = StartCoroutine(SpawnShrineWhenReady());
         }
 
         private IEnumerator SpawnShrineWhenReady()

@@ -25,13 +25,15 @@ public class JobTests
     [Fact]
     public void TheWagerShrineAppearsByTheReadyVentInTheVoidFieldsOnly()
     {
-        string output = new Game().Run("join Ann", "stage golemplains", "wait 13", "status", "stage arena", "wait 2", "status");
+        string output = new Game().Run("join Ann", "stage golemplains", "wait 13", "status", "stage arena", "wait 0.5", "stage arena", "wait 2", "status");
         string arena = Game.After(output, "stage arena");
 
         Assert.DoesNotContain("ShrineChance", output[..^arena.Length]);
         Assert.Contains("Placing the shrine on the edge of NullSafeWard's safe zone (radius 15.0m).", arena);
         // The ready vent stands at (0, 0, 60) and the players at the origin.
         Assert.Contains("[game] spawned ShrineChance(Clone) at (0.00, 0.00, 45.00)", arena);
+        // Entering again before the first shrine is up spawns it once, for the new stage.
+        Assert.Equal(1, Game.Count(arena, "[game] spawned ShrineChance"));
         Assert.Contains("ShrineChance(Clone): \"Shrine of the Void's Wager\" (Call the coin), cost 0, available True, prompt Available, colour #C08CFF", arena);
     }
 
