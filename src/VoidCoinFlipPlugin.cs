@@ -539,7 +539,7 @@ namespace VoidCoinFlip
 
             if (result == pendingCall)
             {
-                Broadcast($"<color=#7fff7f>It lands <b>{result}</b>! {("The void trials are passed")}.</color>");
+                Broadcast($"<color=#7fff7f>It lands <b>{result}</b>! The void trials are passed.</color>");
 
                 if (winChimeEnabled.Value) WinChime.Play();
                 MusicSilencer.WagerWon = true;
