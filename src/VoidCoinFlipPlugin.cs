@@ -519,9 +519,9 @@ namespace VoidCoinFlip
             // ignores further uses; a timeout or walk-away returns earlier and leaves this false
             // so the shrine can be offered again.
             wagerUsed = true;
-            // Picks Heads (1) or Tails (2) with even odds; None (0) is never produced, so result
-            // can only match a real call.
-            var result = (Call)(rng.Next(2) == 0 ? 1 : 2);   // 50/50
+            // Picks Heads or Tails with even odds; None is never produced, so result can only
+            // match a real call.
+            var result = rng.Next(2) == 0 ? Call.Heads : Call.Tails;   // 50/50
 
             // Debug: rig the flip if a forced outcome is armed.
             if (rigNextFlip != Rig.None)
@@ -529,7 +529,7 @@ namespace VoidCoinFlip
                 bool win = rigNextFlip == Rig.Win;
                 // A forced win copies the caller's call into the result; a forced loss flips it to
                 // the opposite side. The rig is consumed by this one flip and then reset to None.
-                result = (Call)(win ? (int)pendingCall : (pendingCall == Call.Heads ? (int)Call.Tails : (int)Call.Heads));
+                result = win ? pendingCall : (pendingCall == Call.Heads ? Call.Tails : Call.Heads);
                 Log.LogInfo($"[Debug] Forced {(win ? "win" : "loss")} used.");
                 rigNextFlip = Rig.None;
             }
