@@ -551,7 +551,7 @@ namespace VoidCoinFlip
                 StartCoroutine(RelockVents());
                 StartCoroutine(RemoveVentShortly());
 
-                yield return new WaitForSeconds(1.5f);
+                yield return new WaitForSeconds(PauseAfterWinMessage);
                 yield return DropRewards();
                 yield return new WaitForSeconds(1f);
                 ApplyWinBonus();
@@ -764,7 +764,7 @@ namespace VoidCoinFlip
                             ? body.master.playerCharacterMasterController.networkUser.userName
                             : body.GetDisplayName();
                 Broadcast($"<color=#c08cff>Here are <b>{name}</b>'s rewards</color>");
-                yield return new WaitForSeconds(1f);
+                yield return new WaitForSeconds(PauseAfterRewardMessage);
 
                 var origin = piles[body] + Vector3.up * 4f;
 
@@ -803,7 +803,7 @@ namespace VoidCoinFlip
                         PickupDropletController.CreatePickupDroplet(options[0], origin, velocity);
                     }
                     if (i < tiers.Count - 1)
-                        yield return new WaitForSeconds(0.35f);
+                        yield return new WaitForSeconds(PauseBetweenItems);
                 }
 
                 if (p < bodies.Count - 1)
