@@ -280,9 +280,9 @@ namespace VoidCoinFlip
             {
                 // Reads radius by reflection, trying a property first and then a field; a missing
                 // member, a non-float value or a value of 1 or less all give the 15 m default.
-                object v = AccessTools.Property(typeof(SphereZone), "radius")?.GetValue(zone);
-                var f = v ?? AccessTools.Field(typeof(SphereZone), "radius")?.GetValue(zone);
-                if (f is float r && r > 1f) return r;
+                object radius = AccessTools.Property(typeof(SphereZone), "radius")?.GetValue(zone)
+                                ?? AccessTools.Field(typeof(SphereZone), "radius")?.GetValue(zone);
+                if (radius is float r && r > 1f) return r;
             }
             return 15f;
         }
