@@ -62,7 +62,7 @@ internal static class MusicSilencer
             return true;
         }
 
-        int unresolved = 0;
+        int started = 0;
         int finished = 0;
         int wards = 0;
 
@@ -77,13 +77,13 @@ internal static class MusicSilencer
             string state = WardState(ward);
             if (state == "Active")
             {
-                unresolved++;
+                started++;
             }
             else if (state == "Complete")
             {
-                // A complete ward counts as resolved too, so only wards that are neither active
+                // A complete ward counts as started too, so only wards that are neither active
                 // nor complete keep the music playing.
-                unresolved++;
+                started++;
                 finished++;
             }
         }
@@ -96,7 +96,7 @@ internal static class MusicSilencer
         }
 
         // True when no ward is active or complete, for example when every ward is still idle.
-        if (unresolved == 0)
+        if (started == 0)
         {
             return true;
         }
